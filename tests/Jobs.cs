@@ -156,13 +156,13 @@ namespace PickYourNumber.Tests
             Type("22", enter: false);
             Click("C");
             Type("96", enter: false);
+            Click("C");
+            Type("22", enter: false);
             Keys(KeyCode.Backspace);
-            Type("229", enter: false);
-            Keys(KeyCode.Backspace);
-            Type("96", enter: false);
+            Type("296", enter: false);
             Frames(60);
             Assert.True(Picker.IsOpen);
-            Assert.Equal("#92296", Display.Replace("<color=#bbbbbb>", "").Replace("</color>", ""));
+            Assert.Equal("#2296", Display);
         }
 
         [Fact]
