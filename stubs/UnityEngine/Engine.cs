@@ -65,7 +65,8 @@ namespace UnityEngine
             {
                 Object o = pending[0];
                 pending.RemoveAt(0);
-                if (o is GameObject g) Kill(g); else if (o is Component c && !c.destroyed) { Call(c, "OnDestroy"); c.destroyed = true; c.gameObject.components.Remove(c); }
+                // The plug-in destroys only GameObjects.
+                Kill((GameObject)o);
             }
         }
 
@@ -156,10 +157,11 @@ namespace UnityEngine
             unscaledDeltaTime = dt;
             unscaledTime += dt;
             Behaviour[] live = Object.FindObjectsOfType<Behaviour>();
+            // Destroys wait for the frame's end, so every one of these stays live until then.
             foreach (Behaviour b in live)
-                if (b != null && b.enabled && !b.started) { b.started = true; Object.Call(b, "Start"); }
+                if (b.enabled && !b.started) { b.started = true; Object.Call(b, "Start"); }
             foreach (Behaviour b in live)
-                if (b != null && b.enabled) Object.Call(b, "Update");
+                if (b.enabled) Object.Call(b, "Update");
             Object.Flush();
             Input.keysDown.Clear();
             Input.buttonsDown.Clear();
