@@ -191,8 +191,8 @@ namespace PickYourNumber
             int[] height = Plugin.HeightRange(PreRunScript.characterSelected);
             // There is one entry per stage, in the same order as StageNames. Height limits depend
             // on the selected character.
-            mins = new[] { 1, 10, height[0] };
-            maxs = new[] { 99999, 25, height[1] };
+            mins = new[] { Plugin.Min, Plugin.MinAge, height[0] };
+            maxs = new[] { Plugin.Max, Plugin.MaxAge, height[1] };
             EnterStage(0);
             return true;
         }
@@ -567,7 +567,7 @@ namespace PickYourNumber
             for (int i = 0; i <= 9; i++)
             {
                 // The main row, and the keypad, which reads the same here.
-                if (Input.GetKeyDown((KeyCode)(48 + i)) || Input.GetKeyDown((KeyCode)(256 + i)))
+                if (Input.GetKeyDown(KeyCode.Alpha0 + i) || Input.GetKeyDown(KeyCode.Keypad0 + i))
                 {
                     Press(i.ToString());
                     if (current != this)
