@@ -209,10 +209,9 @@ namespace PickYourNumber
                 Plugin.Pending = -1;
                 Plugin.PendingAge = -1;
                 Plugin.PendingHeight = -1;
-                PreRunScript p = __instance;
                 // Unity's == treats a destroyed PreRunScript as null, so a closed scene isn't
                 // restarted. The finally clears Bypass if StartRun throws.
-                if (Picker.Open(__instance, () => { if (p != null) { Plugin.Bypass = true; try { p.StartRun(); } finally { Plugin.Bypass = false; } } })) return false;
+                if (Picker.Open(__instance, () => { if (__instance != null) { Plugin.Bypass = true; try { __instance.StartRun(); } finally { Plugin.Bypass = false; } } })) return false;
             }
             catch (Exception e) { Plugin.Log.LogWarning($"Couldn't open the picker: {e.Message}"); }
             return true;
