@@ -46,8 +46,8 @@ namespace PickYourNumber
 
         public static bool Open(PreRunScript menu, Action done)
         {
-            GameObject menuPrefab = Resources.Load<GameObject>("Special/LifepodMinigame");
-            if (menuPrefab == null)
+            GameObject keypadPrefab = Resources.Load<GameObject>("Special/LifepodMinigame");
+            if (keypadPrefab == null)
             {
                 Plugin.Log.LogWarning("Keypad art not found, starting normally.");
                 return false;
@@ -74,7 +74,7 @@ namespace PickYourNumber
             dimRect.offsetMin = Vector2.zero;
             dimRect.offsetMax = Vector2.zero;
 
-            GameObject padClone = Instantiate(menuPrefab, holder.transform, false);
+            GameObject padClone = Instantiate(keypadPrefab, holder.transform, false);
             padClone.name = "Keypad";
             RectTransform padRect = padClone.GetComponent<RectTransform>();
             padRect.localScale = new Vector3(Scale, Scale, 1f);
@@ -143,9 +143,9 @@ namespace PickYourNumber
             header.fontSizeMax = 36f;
             header.fontSizeMin = 14f;
 
-            Transform key0 = pad.GetChild(2);
+            Transform clearKey = pad.GetChild(2);
             // This key clears both the typed value and the hidden sequence.
-            AddButton(key0.gameObject, delegate { Beep("0"); typed = ""; seq = ""; });
+            AddButton(clearKey.gameObject, delegate { Beep("0"); typed = ""; seq = ""; });
             for (int i = 3; i < 13; i++)
             {
                 Transform key = pad.GetChild(i);
@@ -160,12 +160,12 @@ namespace PickYourNumber
 
             // Skip and Confirm are cloned after the digit keys, so Under, searching backwards,
             // finds them first where they overlap.
-            GameObject skip = Instantiate(key0.gameObject, pad, false);
+            GameObject skip = Instantiate(clearKey.gameObject, pad, false);
             skip.name = "Skip";
             Shape(skip, new Vector2(-180f, -470f), new Vector2(330f, 110f), "SKIP", 46f);
             AddButton(skip, Skip);
 
-            GameObject confirm = Instantiate(key0.gameObject, pad, false);
+            GameObject confirm = Instantiate(clearKey.gameObject, pad, false);
             confirm.name = "Confirm";
             Shape(confirm, new Vector2(180f, -470f), new Vector2(330f, 110f), "CONFIRM", 46f);
             AddButton(confirm, Confirm);
@@ -457,20 +457,20 @@ namespace PickYourNumber
             }
             string shown = typed.Length == 0 ? "_" : typed;
             // For example "#42", "17y", or "_cm" when nothing is typed.
-            string suffix = stage == 0 ? "#" + shown : stage == 1 ? shown + "y" : shown + "cm";
+            string text = stage == 0 ? "#" + shown : stage == 1 ? shown + "y" : shown + "cm";
             if (Time.unscaledTime < flashUntil)
             {
-                display.text = "<color=#ff5050>" + suffix + "</color>";
+                display.text = "<color=#ff5050>" + text + "</color>";
             }
             else if (typed.Length > 0 && !Valid())
             {
                 // The value shows grey while it is out of range, for example age "1" before its
                 // second digit.
-                display.text = "<color=#bbbbbb>" + suffix + "</color>";
+                display.text = "<color=#bbbbbb>" + text + "</color>";
             }
             else
             {
-                display.text = suffix;
+                display.text = text;
             }
         }
 

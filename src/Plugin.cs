@@ -233,11 +233,11 @@ namespace PickYourNumber
             try
             {
                 if (SaveSystem.loadedRun || WoundView.view == null) return;
-                int[] i = WoundView.view.cInfo;
+                int[] info = WoundView.view.cInfo;
                 // cInfo holds height, age and number in slots 0-2. A field that fails its check
                 // keeps the game's value.
-                int ht = htOk ? height : i[0], aged = ageOk ? age : i[1], n = numOk ? num : i[2];
-                WoundView.view.SetCharDetails(ht, aged, n, i[3]);  // only the three change
+                int ht = htOk ? height : info[0], aged = ageOk ? age : info[1], n = numOk ? num : info[2];
+                WoundView.view.SetCharDetails(ht, aged, n, info[3]);  // only the three change
                 Plugin.Log.LogInfo($"This run: #{n}{(numOk ? "" : " (random)")}, age {aged}{(ageOk ? "" : " (random)")}, height {ht}cm{(htOk ? "" : " (random)")}.");
             }
             catch (Exception e) { Plugin.Log.LogWarning($"Couldn't set your details: {e.Message}"); }
