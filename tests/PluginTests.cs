@@ -11,12 +11,12 @@ namespace PickYourNumber.Tests
 {
     // Plugin is loaded once per process, as the host loads it (Harmony's patches are
     // process-wide); each test then gets a fresh menu and settings.
-    public class Jobs
+    public class PluginTests
     {
         static readonly string loaded;
         static readonly StringWriter Log = new StringWriter();
 
-        static Jobs()
+        static PluginTests()
         {
             if (Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);
             Console.SetOut(Log);
@@ -24,7 +24,7 @@ namespace PickYourNumber.Tests
             loaded = Log.ToString();
         }
 
-        public Jobs()
+        public PluginTests()
         {
             if (PreRunScript.instance != null) UnityEngine.Object.Destroy(PreRunScript.instance.gameObject);
             Frames(2);
@@ -113,7 +113,7 @@ namespace PickYourNumber.Tests
             };
             foreach (Action condition in conditions)
             {
-                new Jobs();
+                new PluginTests();
                 condition();
                 WoundView.view = null;
                 PreRunScript.instance.StartRun();
