@@ -26,15 +26,21 @@ namespace PickYourNumber.Tests
 
         public PluginTests()
         {
-            if (PreRunScript.instance != null) UnityEngine.Object.Destroy(PreRunScript.instance.gameObject);
-            Frames(2);
-            new GameObject("Menu").AddComponent<PreRunScript>();
+            NewMenu();
             PlayerPrefs.SetInt("didbasiccourse", 1);
             Plugin.Enabled.Value = Plugin.Secrets.Value = true;
             Plugin.LastNumber.Value = Plugin.LastAge.Value = Plugin.LastHeight.Value = 0;
             PreRunScript.characterSelected = 0;
             SaveSystem.loadedRun = false;
             WoundView.view = null;
+        }
+
+        // A new menu, as the game gives on each visit.
+        static void NewMenu()
+        {
+            if (PreRunScript.instance != null) UnityEngine.Object.Destroy(PreRunScript.instance.gameObject);
+            Frames(2);
+            new GameObject("Menu").AddComponent<PreRunScript>();
         }
 
         static void Frames(int n)
@@ -63,6 +69,7 @@ namespace PickYourNumber.Tests
         static string Display => Text(1);
         static string Header => Text(0);
         static int[] Run => WoundView.view?.cInfo;
+        static Sprite HandSprite => UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Image>().Single(i => i.gameObject.name == "Hand").sprite;
 
         static void Click(string label)
         {
@@ -221,8 +228,7 @@ namespace PickYourNumber.Tests
             Assert.Equal("#42", Display);
             Click("CONFIRM");
             Assert.StartsWith("PICK YOUR AGE", Header);
-            UnityEngine.UI.Image hand = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Image>().Single(i => i.gameObject.name == "Hand");
-            Assert.Contains(hand.sprite, new[] { Hands.Get("handPointIdle1"), Hands.Get("handPointIdle2") });
+            Assert.Contains(HandSprite, new[] { Hands.Get("handPointIdle1"), Hands.Get("handPointIdle2") });
         }
 
         [Fact]
@@ -246,10 +252,7 @@ namespace PickYourNumber.Tests
             Type("17");
             Type("150");
             Assert.Contains("LastHeight = 150", File.ReadAllText("BepInEx/config/pickyournumber.cfg"));
-            // A new menu, as the game gives on its next visit.
-            UnityEngine.Object.Destroy(PreRunScript.instance.gameObject);
-            Frames(1);
-            new GameObject("Menu").AddComponent<PreRunScript>();
+            NewMenu();
             PreRunScript.characterSelected = 1;
             PreRunScript.instance.StartRun();
             Assert.Equal("#42", Display);
@@ -310,8 +313,7 @@ namespace PickYourNumber.Tests
             Type("42");
             Type("17");
             Assert.StartsWith("PICK YOUR HEIGHT  (143 - 176)", Header);
-            UnityEngine.UI.Image hand = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Image>().Single(i => i.gameObject.name == "Hand");
-            Assert.Contains(hand.sprite, new[] { Hands.Get("handPointIdle1alt"), Hands.Get("handPointIdle2alt") });
+            Assert.Contains(HandSprite, new[] { Hands.Get("handPointIdle1alt"), Hands.Get("handPointIdle2alt") });
         }
 
         [Fact]
